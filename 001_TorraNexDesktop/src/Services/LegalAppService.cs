@@ -101,8 +101,8 @@ public sealed class LegalAppService
 
         // Audit entries go into the same context, so they are saved together with the acceptance
         // by the single SaveChanges below.
-        _audit.Append(db, companyId, userId, "TermsAccepted", "Legal", details: "Terms accepted (terms-2026-04-09).");
-        _audit.Append(db, companyId, userId, "PrivacyAccepted", "Legal", details: "Privacy accepted (privacy-2026-04-09).");
+        _audit.Append(db, companyId, userId, "TermsAccepted", "Legal", null, "Terms accepted (terms-2026-04-09).");
+        _audit.Append(db, companyId, userId, "PrivacyAccepted", "Legal", null, "Privacy accepted (privacy-2026-04-09).");
         db.SaveChanges();
     }
 }
