@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using TorraNex.Core.Models;
 using TorraNex.Core.Enums;
 using TorraNex.Desktop.Infrastructure;
 using TorraNex.Desktop.Services;
