@@ -217,6 +217,7 @@ public sealed class UserAdminAppService
         using var db = _factory.CreateDbContext();
         EnsureMembership(db, actorUserId, companyId);
 
+        using var tx = db.Database.BeginTransaction();
         var membership = db.CompanyMemberships.First(x => x.CompanyId == companyId && x.UserId == targetUserId);
         var oldRole = membership.Role;
 
@@ -254,6 +255,9 @@ public sealed class UserAdminAppService
             if (previousOwner is not null && previousOwner.UserId != targetUserId)
             {
                 previousOwner.Role = UserRole.Admin;
+                // Saved first: the database holds at most one super user per company, so the
+                // demotion must be written before the promotion.
+                db.SaveChanges();
             }
 
             var c = db.Companies.First(c => c.Id == companyId);
@@ -261,8 +265,8 @@ public sealed class UserAdminAppService
             c.UpdatedAtUtc = DateTimeOffset.UtcNow;
         }
 
-        // The role change, any demotion and the company owner update are saved together by the
-        // SaveChanges below.
+        // The role change, any demotion and the company owner update are committed together by
+        // the transaction below.
         membership.Role = newRole;
         _audit.Append(
             db,
@@ -274,6 +278,7 @@ public sealed class UserAdminAppService
             $"Role changed: {oldRole} → {newRole}.",
             null);
         db.SaveChanges();
+        tx.Commit();
     }
 
     /// <summary>

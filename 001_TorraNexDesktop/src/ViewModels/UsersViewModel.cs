@@ -19,7 +19,7 @@ internal static class UserRoleWorkspaceLabel
     public static string Format(UserRole role) =>
         role switch
         {
-            UserRole.Owner => "Owner",
+            UserRole.SuperUser => "Owner",
             UserRole.Admin => "Admin",
             UserRole.Operator => "Operator",
             _ => role.ToString()
@@ -70,8 +70,8 @@ public partial class UsersViewModel : ViewModelBase
             if (s is null)
                 return [UserRole.Operator, UserRole.Admin];
 
-            return s.ActiveRole == UserRole.Owner
-                ? [UserRole.Operator, UserRole.Admin, UserRole.Owner]
+            return s.ActiveRole == UserRole.SuperUser
+                ? [UserRole.Operator, UserRole.Admin, UserRole.SuperUser]
                 : [UserRole.Operator, UserRole.Admin];
         }
     }

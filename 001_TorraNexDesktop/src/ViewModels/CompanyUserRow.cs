@@ -1,0 +1,73 @@
+namespace TorraNex.Desktop.ViewModels;
+
+using System;
+using TorraNex.Core.Enums;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+
+/// <summary>
+/// One member on the People page; picking a role in its dropdown applies it through the page.
+/// </summary>
+public partial class CompanyUserRow : ObservableObject
+{
+    private readonly UsersViewModel _page;
+
+    /// <summary>True while the role is set without applying it (construction, undoing a refused change).</summary>
+    private bool _suppressRoleApply;
+
+    [ObservableProperty]
+    private UserRole _role;
+
+    [ObservableProperty]
+    private bool _isRolePopupOpen;
+
+    public CompanyUserRow(UsersViewModel page, Guid userId, string username, UserRole role, UserRole actorRole)
+    {
+        _page = page;
+        UserId = userId;
+        Username = username;
+        // Only the owner may hand out the owner role or change the owner's row.
+        RoleChoices = actorRole == UserRole.SuperUser
+            ? [UserRole.Operator, UserRole.Admin, UserRole.SuperUser]
+            : [UserRole.Operator, UserRole.Admin];
+        IsRoleEditable = actorRole == UserRole.SuperUser || role != UserRole.SuperUser;
+        _suppressRoleApply = true;
+        Role = role;
+        _suppressRoleApply = false;
+    }
+
+    public Guid UserId { get; }
+
+    public string Username { get; }
+
+    public UserRole[] RoleChoices { get; }
+
+    public bool IsRoleEditable { get; }
+
+    public string RoleDisplayLabel => UserRoleWorkspaceLabel.Format(Role);
+
+    [RelayCommand]
+    private void ToggleRolePopup() => IsRolePopupOpen = !IsRolePopupOpen;
+
+    partial void OnRoleChanged(UserRole oldValue, UserRole newValue)
+    {
+        OnPropertyChanged(nameof(RoleDisplayLabel));
+        if (_suppressRoleApply)
+            return;
+
+        IsRolePopupOpen = false;
+        try
+        {
+            // On success the page reloads its member rows, replacing this one.
+            _page.ApplyUserRoleChange(UserId, newValue);
+        }
+        catch (Exception ex)
+        {
+            // A refused change puts the previous role back and shows the reason on the page.
+            _suppressRoleApply = true;
+            Role = oldValue;
+            _suppressRoleApply = false;
+            _page.SetUsersPageMessage(ex.Message);
+        }
+    }
+}
