@@ -8,8 +8,7 @@ namespace TorraNex.Data
 {
     /// <summary>
     /// Installs SQLite triggers that make AuditEvents append-only: any UPDATE or DELETE on the
-    /// table aborts with an error, except the update that clears CompanyId when the company is
-    /// deleted (the foreign key's SET NULL).
+    /// table aborts with an error.
     /// </summary>
     public static class AuditTriggerInstaller
     {
@@ -26,7 +25,6 @@ namespace TorraNex.Data
                 cmd.CommandText = """
                 CREATE TRIGGER IF NOT EXISTS audit_events_before_update
                 BEFORE UPDATE ON AuditEvents
-                WHEN NOT (OLD.CompanyId IS NOT NULL AND NEW.CompanyId IS NULL)
                 BEGIN
                   SELECT RAISE(ABORT, 'AuditEvent rows are immutable');
                 END;

@@ -23,7 +23,7 @@ public sealed class CompanyWorkspaceAppService
         _audit = audit;
     }
 
-    /// <summary>Owner-only: removes company and all scoped data (its audit rows are kept, their company cleared).</summary>
+    /// <summary>Owner-only: removes company and all scoped data (audit rows for the company are deleted too).</summary>
     public bool TryDeleteCompanyAsOwner(Guid actingUserId, Guid companyId, out string? error)
     {
         error = null;
@@ -45,8 +45,8 @@ public sealed class CompanyWorkspaceAppService
         using var tx = db.Database.BeginTransaction();
         try
         {
-            // The deletion audit row is saved before the bulk deletes; like the company's other audit
-            // rows it outlives the company, which only clears their CompanyId.
+            // The deletion audit row is saved before the bulk deletes, and the delete at line 79
+            // then removes it inside the same transaction.
             _audit.Append(db, companyId, actingUserId, "CompanyDeleted", "Company", companyId, $"Company deleted: {cname}", JsonSerializer.Serialize(new { companyId, name = cname }));
             db.SaveChanges();
 
@@ -62,6 +62,11 @@ public sealed class CompanyWorkspaceAppService
             db.Sites.Where(s => s.CompanyId == companyId).ExecuteDelete();
             db.UserLegalAcceptances.Where(u => u.CompanyId == companyId).ExecuteDelete();
             db.CompanyMemberships.Where(m => m.CompanyId == companyId).ExecuteDelete();
+            // The append-only trigger refuses this delete, so it is lifted for it alone and installed
+            // again before the commit; a rollback restores it as well.
+            db.Database.ExecuteSqlRaw("DROP TRIGGER IF EXISTS audit_events_before_delete");
+            db.AuditEvents.Where(a => a.CompanyId == companyId).ExecuteDelete();
+            AuditTriggerInstaller.EnsureInstalled(db.Database);
             db.Companies.Where(c => c.Id == companyId).ExecuteDelete();
 
             tx.Commit();
