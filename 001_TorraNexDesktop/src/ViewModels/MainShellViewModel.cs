@@ -162,6 +162,9 @@ public partial class MainShellViewModel : ViewModelBase
     public string ProfileInitials =>
         ProfileDisplayNameHelper.FormatInitials(ResolveProfileDisplayName());
 
+    /// <summary>Profile display name next to the avatar on the nav rail.</summary>
+    public string ProfileDisplayName => ResolveProfileDisplayName();
+
     public MainShellViewModel(
         IServiceProvider sp,
         ISessionManager session,
@@ -256,7 +259,11 @@ public partial class MainShellViewModel : ViewModelBase
         OnPropertyChanged(nameof(ThemeToggleLabel));
     }
 
-    void OnProfileDisplayChanged() => OnPropertyChanged(nameof(ProfileInitials));
+    void OnProfileDisplayChanged()
+    {
+        OnPropertyChanged(nameof(ProfileInitials));
+        OnPropertyChanged(nameof(ProfileDisplayName));
+    }
 
     string ResolveProfileDisplayName()
     {

@@ -1,4 +1,3 @@
-using TorraNex.Core.Data;
 using TorraNex.Core.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
