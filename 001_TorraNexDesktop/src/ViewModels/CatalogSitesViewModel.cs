@@ -110,11 +110,10 @@ public partial class CatalogSitesViewModel : ViewModelBase
     [RelayCommand]
     private void ExportYear()
     {
-        string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
         string path = Path.Combine(folder, $"TorraNex-sites-{DateTime.Now:yyyy-MM-dd-HHmmss}.xlsx");
         try
         {
-            Directory.CreateDirectory(folder);
             SessionState s = _session.Current!;
             _importExport.ExportSitesExcel(s.GetRequiredCompanyId(), s.UserId, s.ActiveRole, path);
             SaveResultMessage = string.Format(_ui.T("CatalogSitesExported"), path);
