@@ -44,6 +44,7 @@ public sealed class UsersTests : IDisposable
         vm.InviteRole = UserRole.Operator;
         vm.InviteSelectedUserCommand.Execute(null);
         Assert.Equal(UserRole.Operator, Row(vm, "bob@example.com").Role);
+        Assert.Equal("User added to the company.", vm.StatusMessage);
 
         // Members already in the company are no longer found.
         vm.UserSearchQuery = "example";
@@ -54,6 +55,7 @@ public sealed class UsersTests : IDisposable
 
         vm.RemoveMemberCommand.Execute(Row(vm, "bob@example.com"));
         Assert.DoesNotContain(vm.MemberRows, r => r.UserId == _bob);
+        Assert.Equal("User removed from the company.", vm.StatusMessage);
     }
 
     [Fact]

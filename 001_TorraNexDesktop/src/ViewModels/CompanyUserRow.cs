@@ -27,9 +27,7 @@ public partial class CompanyUserRow : ObservableObject
         UserId = userId;
         Username = username;
         // Only the owner may hand out the owner role or change the owner's row.
-        RoleChoices = actorRole == UserRole.SuperUser
-            ? [UserRole.Operator, UserRole.Admin, UserRole.SuperUser]
-            : [UserRole.Operator, UserRole.Admin];
+        RoleChoices = actorRole == UserRole.SuperUser ? OwnerRoleChoices : OtherRoleChoices;
         IsRoleEditable = actorRole == UserRole.SuperUser || role != UserRole.SuperUser;
         _suppressRoleApply = true;
         Role = role;
@@ -41,6 +39,11 @@ public partial class CompanyUserRow : ObservableObject
     public string Username { get; }
 
     public UserRole[] RoleChoices { get; }
+
+    // Shared arrays: a grid row reused for another member keeps the same choice list, so its role
+    // picker does not carry the previous member's pick over into the new row's Role.
+    private static readonly UserRole[] OwnerRoleChoices = [UserRole.Operator, UserRole.Admin, UserRole.SuperUser];
+    private static readonly UserRole[] OtherRoleChoices = [UserRole.Operator, UserRole.Admin];
 
     public bool IsRoleEditable { get; }
 

@@ -213,8 +213,8 @@ public partial class UsersViewModel : ViewModelBase
             SelectedSearchUser = null;
             SearchResults.Clear();
             InviteRole = UserRole.Operator;
-            StatusMessage = "User added to the company.";
             Refresh();
+            StatusMessage = "User added to the company.";
         }
         catch (Exception ex)
         {
@@ -253,8 +253,8 @@ public partial class UsersViewModel : ViewModelBase
         try
         {
             _users.RemoveUserFromCompany(s.GetRequiredCompanyId(), s.UserId, s.ActiveRole, row.UserId);
-            StatusMessage = "User removed from the company.";
             Refresh();
+            StatusMessage = "User removed from the company.";
         }
         catch (Exception ex)
         {
