@@ -137,6 +137,8 @@ public sealed class AccountTests : IDisposable
             Assert.False(db.Items.Any(i => i.CompanyId == acme));
             Assert.False(db.ItemSiteQuantities.Any(q => q.ItemId == itemId));
             Assert.False(db.CompanyMemberships.Any(m => m.CompanyId == acme));
+            // The audit trigger lifted for the delete stands again.
+            Assert.ThrowsAny<Microsoft.Data.Sqlite.SqliteException>(() => db.AuditEvents.ExecuteDelete());
         }
 
         auth.SyncSessionCompaniesPreserveSelection(alice);

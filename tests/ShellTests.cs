@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TorraNex.Core.Audit;
 using TorraNex.Core.Enums;
+using TorraNex.Core.Session;
 using TorraNex.Data;
 using TorraNex.Desktop.Services;
 using TorraNex.Desktop.ViewModels;
@@ -79,5 +80,26 @@ public sealed class ShellTests : IDisposable
         Assert.Null(_app.Get<ISessionManager>().Current);
         Assert.IsType<LoginViewModel>(root.CurrentPage);
         Assert.True(AuditHas(AuditActionTypes.SessionEnded));
+    }
+
+    [Fact]
+    public void Session_ends_after_an_idle_hour_or_a_day_in_all()
+    {
+        var state = _app.SignUp("idle@example.com");
+        var sessions = _app.Get<ISessionManager>();
+        Assert.Equal(SessionPolicy.MaxSessionDuration, state.ExpiresAtUtc - state.LoginAtUtc);
+
+        state.LastActivityUtc -= SessionPolicy.IdleLogout + TimeSpan.FromMinutes(1);
+        Assert.False(sessions.IsSessionValid());
+        sessions.TouchActivity();
+        Assert.True(sessions.IsSessionValid());
+
+        var now = DateTimeOffset.UtcNow;
+        sessions.SetSession(new SessionState
+        {
+            UserId = state.UserId, Username = state.Username,
+            LoginAtUtc = now - TimeSpan.FromHours(25), ExpiresAtUtc = now - TimeSpan.FromHours(1),
+        });
+        Assert.False(sessions.IsSessionValid());
     }
 }
