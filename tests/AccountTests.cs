@@ -1,12 +1,20 @@
+using System.Globalization;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using TorraNex.Core.Entities;
 using TorraNex.Core.Enums;
 using TorraNex.Data;
+using TorraNex.Desktop;
 using TorraNex.Desktop.Services;
 using TorraNex.Desktop.ViewModels;
 
 namespace TorraNex.Tests;
 
+/// <summary>The UI culture is the process's: the tests that change it run alone.</summary>
+[CollectionDefinition("UI culture", DisableParallelization = true)]
+public sealed class UiCultureCollection;
+
+[Collection("UI culture")]
 public sealed class AccountTests : IDisposable
 {
     private readonly TestApp _app = new();
@@ -74,6 +82,29 @@ public sealed class AccountTests : IDisposable
         Assert.Equal("Ada", prefs.Get(PreferenceKeys.ProfileFirstName(s.UserId)));
         Assert.Equal("Lovelace", prefs.Get(PreferenceKeys.ProfileLastName(s.UserId)));
         Assert.Equal(1, raised);
+    }
+
+    [Fact]
+    public void Picking_German_stores_it_turns_the_labels_German_and_the_next_start_applies_it_again()
+    {
+        _app.SignUp("alice@example.com");
+        var vm = Page();
+        try
+        {
+            vm.SelectedLanguage = vm.Languages.Single(l => l == "de");
+            Assert.Equal("de", _app.Get<PreferencesService>().Get(PreferenceKeys.Culture));
+            Assert.Equal("Anzeigesprache", vm.LanguageLabel);
+
+            _app.Get<UiCultureService>().ApplyUiCulture("en");
+            using var next = AppComposition.Build(_app.DatabasePath);
+            next.GetRequiredService<UiCultureService>().ApplySavedCulture();
+            Assert.Equal("de", CultureInfo.CurrentUICulture.Name);
+            Assert.Equal("Konto", vm.BadgeText);
+        }
+        finally
+        {
+            _app.Get<UiCultureService>().ApplyUiCulture("en");
+        }
     }
 
     [Fact]

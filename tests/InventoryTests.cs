@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using TorraNex.Core.Enums;
 using TorraNex.Data;
@@ -53,6 +54,9 @@ public sealed class InventoryTests : IDisposable
 
         Row(vm, "Main").Quantity = -1m;
         Assert.Equal("Negative stock is not allowed for this company.", vm.StatusMessage);
+        Assert.Equal(-1m, Row(vm, "Main").Quantity);
+        // The refused value is put back once the cell's binding write has finished.
+        Dispatcher.CurrentDispatcher.RunJobs();
         Assert.Equal(10m, Row(vm, "Main").Quantity);
     }
 

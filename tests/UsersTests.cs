@@ -75,6 +75,10 @@ public sealed class UsersTests : IDisposable
 
         var owner = Row(vm, "alice@example.com");
         Assert.False(owner.IsRoleEditable);
+        // A pick written into the read-only owner row is put back without a call or a message.
+        owner.Role = UserRole.Operator;
+        Assert.Equal(UserRole.SuperUser, owner.Role);
+        Assert.Null(vm.StatusMessage);
         Assert.DoesNotContain(UserRole.SuperUser, Row(vm, "carol@example.com").RoleChoices);
         Assert.Throws<InvalidOperationException>(() => _app.Get<UserAdminAppService>()
             .SetRole(_owner.ActiveCompanyId!.Value, bob!.UserId, UserRole.Admin, owner.UserId, UserRole.Admin));
@@ -89,7 +93,9 @@ public sealed class UsersTests : IDisposable
     [Fact]
     public void Owner_rules_transfer_demotes_previous_owner_and_the_only_owner_stays()
     {
-        var vm = Page();
+        var shell = _app.Get<MainShellViewModel>();
+        shell.OpenUsersCommand.Execute(null);
+        var vm = Assert.IsType<UsersViewModel>(shell.Section);
         Add(vm, "bob@", UserRole.Operator);
 
         vm.RemoveMemberCommand.Execute(Row(vm, "alice@example.com"));
@@ -100,5 +106,11 @@ public sealed class UsersTests : IDisposable
         Assert.Null(vm.StatusMessage);
         Assert.Equal(UserRole.SuperUser, Row(vm, "bob@example.com").Role);
         Assert.Equal(UserRole.Admin, Row(vm, "alice@example.com").Role);
+
+        // The session's roles are reloaded at once: the former owner acts as an admin.
+        Assert.Equal(UserRole.Admin, _owner.ActiveRole);
+        Assert.Equal(UserRole.Admin, shell.SelectedCompany!.Role);
+        Assert.DoesNotContain(UserRole.SuperUser, Row(vm, "alice@example.com").RoleChoices);
+        Assert.False(Row(vm, "bob@example.com").IsRoleEditable);
     }
 }

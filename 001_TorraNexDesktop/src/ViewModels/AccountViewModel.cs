@@ -80,8 +80,8 @@ public partial class AccountViewModel : ViewModelBase
     public string DataHeading => _ui.T("AccountDataHeading");
     public string DataDescriptionText => string.Format(_ui.T("AccountDataDescription"), AppPaths.DatabasePath);
 
-    /// <summary>Cultures that Strings has resources for: only its neutral (English) set ships.</summary>
-    public string[] Languages { get; } = ["en"];
+    /// <summary>Cultures that Strings has resources for: its neutral (English) set and German.</summary>
+    public string[] Languages { get; } = ["en", "de"];
 
     /// <summary>Loads the page from the session and stored preferences.</summary>
     public void Refresh()

@@ -58,6 +58,16 @@ public partial class CompanyUserRow : ObservableObject
         if (_suppressRoleApply)
             return;
 
+        // A read-only row (the owner's, for an admin) applies no pick: when the page reloads, the
+        // hidden picker of a grid row reused from another member can write one.
+        if (!IsRoleEditable)
+        {
+            _suppressRoleApply = true;
+            Role = oldValue;
+            _suppressRoleApply = false;
+            return;
+        }
+
         IsRolePopupOpen = false;
         try
         {

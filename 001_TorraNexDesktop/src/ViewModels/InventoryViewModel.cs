@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Threading;
 using TorraNex.Core.Security;
 using TorraNex.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -183,7 +184,9 @@ public partial class InventoryViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusMessage = ex.Message;
-            row.ShowQuantity(oldQuantity);
+            // Put back once the cell's binding has finished writing the typed value, so the cell shows
+            // it; the edit runs on the UI thread, whose dispatcher is the current one.
+            Dispatcher.CurrentDispatcher.Post(() => row.ShowQuantity(oldQuantity));
         }
     }
 

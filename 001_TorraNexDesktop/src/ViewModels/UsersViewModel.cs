@@ -30,6 +30,7 @@ public partial class UsersViewModel : ViewModelBase
 {
     private readonly ISessionManager _session;
     private readonly UserAdminAppService _users;
+    private readonly WorkspaceShellBridge _workspaceShell;
 
     /// <summary>Registered accounts not already in the workspace; updates as user types.</summary>
     public ObservableCollection<UserSearchHit> SearchResults { get; } = new();
@@ -52,10 +53,11 @@ public partial class UsersViewModel : ViewModelBase
     [ObservableProperty]
     private bool _isInviteRolePopupOpen;
 
-    public UsersViewModel(ISessionManager session, UserAdminAppService users)
+    public UsersViewModel(ISessionManager session, UserAdminAppService users, WorkspaceShellBridge workspaceShell)
     {
         _session = session;
         _users = users;
+        _workspaceShell = workspaceShell;
     }
 
     /// <summary>
@@ -228,6 +230,7 @@ public partial class UsersViewModel : ViewModelBase
         var s = _session.Current;
         // Exceptions from SetRole reach the caller; Refresh runs only when it succeeds.
         _users.SetRole(s.GetRequiredCompanyId(), s.UserId, s.ActiveRole, targetUserId, newRole);
+        _workspaceShell.SyncWorkspacesAfterDbChange();
         Refresh();
     }
 
