@@ -29,9 +29,7 @@ public partial class CompanyUserRow : ObservableObject
         // Only the owner may hand out the owner role or change the owner's row.
         RoleChoices = actorRole == UserRole.SuperUser ? OwnerRoleChoices : OtherRoleChoices;
         IsRoleEditable = actorRole == UserRole.SuperUser || role != UserRole.SuperUser;
-        _suppressRoleApply = true;
-        Role = role;
-        _suppressRoleApply = false;
+        ShowRole(role);
     }
 
     public Guid UserId { get; }
@@ -49,6 +47,14 @@ public partial class CompanyUserRow : ObservableObject
 
     public string RoleDisplayLabel => UserRoleWorkspaceLabel.Format(Role);
 
+    /// <summary>Sets the role without applying it: for construction and for putting back a pick.</summary>
+    private void ShowRole(UserRole role)
+    {
+        _suppressRoleApply = true;
+        Role = role;
+        _suppressRoleApply = false;
+    }
+
     [RelayCommand]
     private void ToggleRolePopup() => IsRolePopupOpen = !IsRolePopupOpen;
 
@@ -62,9 +68,7 @@ public partial class CompanyUserRow : ObservableObject
         // hidden picker of a grid row reused from another member can write one.
         if (!IsRoleEditable)
         {
-            _suppressRoleApply = true;
-            Role = oldValue;
-            _suppressRoleApply = false;
+            ShowRole(oldValue);
             return;
         }
 
@@ -77,9 +81,7 @@ public partial class CompanyUserRow : ObservableObject
         catch (Exception ex)
         {
             // A refused change puts the previous role back and shows the reason on the page.
-            _suppressRoleApply = true;
-            Role = oldValue;
-            _suppressRoleApply = false;
+            ShowRole(oldValue);
             _page.SetUsersPageMessage(ex.Message);
         }
     }
