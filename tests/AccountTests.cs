@@ -168,6 +168,8 @@ public sealed class AccountTests : IDisposable
             Assert.False(db.Items.Any(i => i.CompanyId == acme));
             Assert.False(db.ItemSiteQuantities.Any(q => q.ItemId == itemId));
             Assert.False(db.CompanyMemberships.Any(m => m.CompanyId == acme));
+            // The deletion itself stays on record, under no company.
+            Assert.True(db.AuditEvents.Any(a => a.ActionType == "CompanyDeleted" && a.EntityId == acme && a.CompanyId == null));
             // The audit trigger lifted for the delete stands again.
             Assert.ThrowsAny<Microsoft.Data.Sqlite.SqliteException>(() => db.AuditEvents.ExecuteDelete());
         }

@@ -86,6 +86,29 @@ public sealed class ImportExportTests : IDisposable
     }
 
     [Fact]
+    public void An_item_listed_twice_takes_its_last_row_and_a_new_name_listed_twice_is_refused()
+    {
+        var vm = Seed();
+        var cid = _s.ActiveCompanyId!.Value;
+        var catalog = _app.Get<CatalogAppService>();
+        catalog.CreateSite(cid, _s.UserId, _s.ActiveRole, "Annex");
+        vm.FilePath = Write("twice.csv", "Code,Name,Category,UOM,IsConsumable,Annex\nBOLT-1,Bolt,General,EA,false,3\nbolt-1,Bolt,General,EA,false,4\n");
+        vm.ImportFileCommand.Execute(null);
+        Assert.Equal($"Imported from {vm.FilePath}.", vm.StatusMessage);
+        var annex = _app.Get<InventoryAppService>().GetSitesForCompany(cid).Single(x => x.Name == "Annex").Id;
+        Assert.Equal(4m, Quantities()[annex]);
+
+        vm.FilePath = Write("sites.csv", "Name\nYard\nyard\n");
+        vm.ImportSecondGroupCommand.Execute(null);
+        Assert.Equal("Row 3: a site with this name already exists.", vm.StatusMessage);
+        vm.FilePath = Write("categories.csv", "Name\nTools\nTOOLS\n");
+        vm.ImportFirstGroupCommand.Execute(null);
+        Assert.Equal("Row 3: a category with this name already exists.", vm.StatusMessage);
+        Assert.DoesNotContain(_app.Get<InventoryAppService>().GetSitesForCompany(cid), x => x.Name == "Yard");
+        Assert.DoesNotContain(catalog.ListCategories(cid, _s.UserId, _s.ActiveRole), c => c.Name == "Tools");
+    }
+
+    [Fact]
     public void Csv_fields_in_quotes_keep_their_commas_and_quotes()
     {
         var vm = Seed();

@@ -45,9 +45,9 @@ public sealed class CompanyWorkspaceAppService
         using var tx = db.Database.BeginTransaction();
         try
         {
-            // The deletion audit row is saved before the bulk deletes, and the delete at line 79
-            // then removes it inside the same transaction.
-            _audit.Append(db, companyId, actingUserId, "CompanyDeleted", "Company", companyId, $"Company deleted: {cname}", JsonSerializer.Serialize(new { companyId, name = cname }));
+            // The deletion audit row is filed under no company, so the delete of the company's
+            // audit rows below leaves it in place.
+            _audit.Append(db, null, actingUserId, "CompanyDeleted", "Company", companyId, $"Company deleted: {cname}", JsonSerializer.Serialize(new { companyId, name = cname }));
             db.SaveChanges();
 
             // Bulk deletes bypass the change tracker and run immediately, so dependent rows go
@@ -101,6 +101,9 @@ public sealed class CompanyWorkspaceAppService
             return false;
         }
 
+        // The count, the delete and the audit row share one transaction: two last super users
+        // leaving at once cannot both see a count of two, and a failed save removes nothing.
+        using var tx = db.Database.BeginTransaction();
         var membership = db.CompanyMemberships.FirstOrDefault(m => m.UserId == actingUserId && m.CompanyId == companyId);
         if (membership is null)
         {
@@ -120,11 +123,12 @@ public sealed class CompanyWorkspaceAppService
             }
         }
 
-        // Queued on the tracked context; it is written by SaveChanges, after the bulk delete has
-        // already run outside any transaction.
+        // Queued on the tracked context; it is written by SaveChanges, after the bulk delete, and
+        // both are committed together.
         _audit.Append(db, companyId, actingUserId, "UserLeftCompany", nameof(CompanyMembership), companyId, $"User left company: {company.Name}", null);
         db.CompanyMemberships.Where(m => m.UserId == actingUserId && m.CompanyId == companyId).ExecuteDelete();
         db.SaveChanges();
+        tx.Commit();
         return true;
     }
 

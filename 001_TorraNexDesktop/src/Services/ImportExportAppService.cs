@@ -262,7 +262,8 @@ public sealed class ImportExportAppService
 
                     // Name uniqueness is case-insensitive within the company and ignores the row's
                     // own category, so changing only the case of the name is allowed.
-                    if (db.Categories.Any(c => c.CompanyId == companyId && c.Id != rowId && c.Name.ToLower() == name.ToLower()))
+                    if (db.Categories.Any(c => c.CompanyId == companyId && c.Id != rowId && c.Name.ToLower() == name.ToLower())
+                        || db.Categories.Local.Any(c => c.CompanyId == companyId && c.Id != rowId && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
                         throw new InvalidOperationException($"Row {lineNo}: duplicate category name.");
                     existing.Name = name;
                     existing.UpdatedAtUtc = now;
@@ -273,7 +274,8 @@ public sealed class ImportExportAppService
                 // flag is ignored and is never written.
                 if (hasSys)
                     throw new InvalidOperationException($"Row {lineNo}: cannot create a system category from import.");
-                if (db.Categories.Any(c => c.CompanyId == companyId && c.Name.ToLower() == name.ToLower()))
+                if (db.Categories.Any(c => c.CompanyId == companyId && c.Name.ToLower() == name.ToLower())
+                    || db.Categories.Local.Any(c => c.CompanyId == companyId && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
                     throw new InvalidOperationException($"Row {lineNo}: a category with this name already exists.");
 
                 var id = rowId == Guid.Empty ? Guid.NewGuid() : rowId;
@@ -292,8 +294,8 @@ public sealed class ImportExportAppService
 
             _audit.Append(db, companyId, userId, "CategoriesImportedFromFile", nameof(Company), companyId,
                 "Categories imported: " + Path.GetFileName(path));
-            // Pending adds and edits are saved only here. Until then, the Any() duplicate checks
-            // query the database and do not see rows added earlier in this import.
+            // Pending adds and edits are saved only here. Until then, the duplicate checks see rows
+            // added or renamed earlier in this import through the context's Local view.
             db.SaveChanges();
             tx.Commit();
         }
@@ -334,14 +336,16 @@ public sealed class ImportExportAppService
                 if (rowId != Guid.Empty && db.Sites.Any(s => s.Id == rowId && s.CompanyId == companyId))
                 {
                     var s = db.Sites.First(s2 => s2.Id == rowId && s2.CompanyId == companyId);
-                    if (db.Sites.Any(x => x.CompanyId == companyId && x.Id != rowId && x.Name.ToLower() == name.ToLower()))
+                    if (db.Sites.Any(x => x.CompanyId == companyId && x.Id != rowId && x.Name.ToLower() == name.ToLower())
+                        || db.Sites.Local.Any(x => x.CompanyId == companyId && x.Id != rowId && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))
                         throw new InvalidOperationException($"Row {lineNo}: duplicate site name.");
                     s.Name = name;
                     s.UpdatedAtUtc = now;
                     continue;
                 }
 
-                if (db.Sites.Any(s2 => s2.CompanyId == companyId && s2.Name.ToLower() == name.ToLower()))
+                if (db.Sites.Any(s2 => s2.CompanyId == companyId && s2.Name.ToLower() == name.ToLower())
+                    || db.Sites.Local.Any(s2 => s2.CompanyId == companyId && string.Equals(s2.Name, name, StringComparison.OrdinalIgnoreCase)))
                     throw new InvalidOperationException($"Row {lineNo}: a site with this name already exists.");
                 var id = rowId == Guid.Empty ? Guid.NewGuid() : rowId;
                 if (db.Sites.Any(s2 => s2.Id == id))
@@ -564,10 +568,9 @@ public sealed class ImportExportAppService
                     // is always accepted and overwrites any existing quantity.
                     if (!comp.AllowNegativeStock && val < 0)
                         throw new InvalidOperationException($"Row {lineNo}: negative quantity is not allowed for this company.");
-                    // This looks up a row that is already stored. Quantities added earlier in this
-                    // same import are not found here, so a duplicate code in the file adds a
-                    // second ItemSiteQuantity for the same item and location.
-                    var q = db.ItemSiteQuantities.FirstOrDefault(x => x.ItemId == item.Id && x.SiteId == siteId);
+                    // Find looks at the quantities added earlier in this same import before the
+                    // stored ones, so a code listed twice updates one row and the last row wins.
+                    var q = db.ItemSiteQuantities.Find(item.Id, siteId);
                     if (q == null)
                         db.ItemSiteQuantities.Add(new ItemSiteQuantity { ItemId = item.Id, SiteId = siteId, Quantity = val, UpdatedAtUtc = now });
                     else

@@ -374,7 +374,7 @@ public partial class MainShellViewModel : ViewModelBase
             OnPropertyChanged(nameof(ShowImportExport));
             // Reloading after the Show* notifications lets the section's Open method check
             // permissions for the new company's role; a section the role no longer allows falls
-            // through to nothing, leaving Section null.
+            // back to inventory.
             ReloadSection();
         }
 
@@ -411,15 +411,17 @@ public partial class MainShellViewModel : ViewModelBase
         // still raises change notifications and is refreshed.
         Section = null!;
         if (t == typeof(InventoryViewModel)) { OpenInventory(); return; }
-        if (t == typeof(ImportExportViewModel)) { OpenImportExport(); return; }
-        if (t == typeof(AuditTrailViewModel)) { OpenAudit(); return; }
-        if (t == typeof(UsersViewModel)) { OpenUsers(); return; }
+        if (t == typeof(ImportExportViewModel)) OpenImportExport();
+        if (t == typeof(AuditTrailViewModel)) OpenAudit();
+        if (t == typeof(UsersViewModel)) OpenUsers();
         if (t == typeof(AccountViewModel)) { OpenAccount(); return; }
         // CatalogSitesViewModel has no entry of its own here and falls back to inventory.
         if (t == typeof(CatalogSitesViewModel)) { OpenInventory(); return; }
-        if (t == typeof(CatalogItemsViewModel)) { ActivateCatalogItems(); return; }
-        // Any other section type, and a null Section, reopen inventory.
-        OpenInventory();
+        if (t == typeof(CatalogItemsViewModel)) ActivateCatalogItems();
+        // Any other section type, a null Section, and a section the role no longer allows reopen
+        // inventory.
+        if (Section is null)
+            OpenInventory();
     }
 
     [RelayCommand]

@@ -882,8 +882,8 @@ public partial class InventoryView : UserControl
                 return;
             }
 
-            // Each row's control gets focus in turn; the loop stops at the first whose text is
-            // neither empty nor "0", so with only zero rows the last focusable one keeps focus.
+            // The first row with a quantity box takes focus; its text is selected unless it is
+            // empty or "0".
             foreach (object? raw in vm.Rows)
             {
                 if (raw is not InventoryGridRow row)
@@ -894,17 +894,17 @@ public partial class InventoryView : UserControl
                 Control? ctl             = FindQuantityFocusControlForRow(row);
                 TextBox? inventoryQtyBox = ctl as TextBox;
 
-                // Focus is attempted even when the control is not a TextBox, or holds empty or "0"
-                // text.
-                ctl?.Focus();
-
-                if (inventoryQtyBox is null || string.IsNullOrEmpty(inventoryQtyBox.Text) ||
-                    inventoryQtyBox.Text == "0")
+                if (inventoryQtyBox is null)
                 {
                     continue;
                 }
 
-                Dispatcher.UIThread.Post(inventoryQtyBox.SelectAll, DispatcherPriority.Input);
+                inventoryQtyBox.Focus();
+
+                if (!string.IsNullOrEmpty(inventoryQtyBox.Text) && inventoryQtyBox.Text != "0")
+                {
+                    Dispatcher.UIThread.Post(inventoryQtyBox.SelectAll, DispatcherPriority.Input);
+                }
 
                 break;
             }
