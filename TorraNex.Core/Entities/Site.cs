@@ -1,5 +1,3 @@
-using TorraNex.Core.Enums;
-
 namespace TorraNex.Core.Entities;
 
 /// <summary>
