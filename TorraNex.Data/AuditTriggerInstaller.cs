@@ -1,8 +1,5 @@
-using TorraNex.Core.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using System.Data.Common;
-using Microsoft.Data.Sqlite;
 
 namespace TorraNex.Data
 {
@@ -19,7 +16,7 @@ namespace TorraNex.Data
             database.OpenConnection();
             try
             {
-                using var cmd = ((SqliteConnection)database.GetDbConnection()).CreateCommand();
+                using var cmd = database.GetDbConnection().CreateCommand();
                 // IF NOT EXISTS lets this run on every startup without failing once the trigger
                 // exists.
                 cmd.CommandText = """
