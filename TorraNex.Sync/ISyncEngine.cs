@@ -15,5 +15,5 @@ public sealed class NullSyncEngine : ISyncEngine
     /// Completes at once with a failed result; companyId and cancellation token are ignored.
     /// </summary>
     public Task<SyncResult> RunSyncAsync(Guid companyId, CancellationToken cancellationToken = default)
-        => Task.FromResult(new SyncResult(false, "Sync is not configured (Phase 2)."));
+        => Task.FromResult(new SyncResult(false, "Sync is not configured."));
 }
