@@ -1,3 +1,4 @@
+using TorraNex.Core.Audit;
 using TorraNex.Core.Entities;
 using TorraNex.Core.Enums;
 using TorraNex.Core.Security;
@@ -42,9 +43,9 @@ public sealed class AuditQueryAppService
         IQueryable<AuditEvent> q = db.AuditEvents.AsNoTracking()
             .Where(a => a.CompanyId == companyId)
             .Where(a =>
-                a.ActionType == "InventoryQuantityChanged"
-                || a.ActionType == "InventoryTransferred"
-                || a.ActionType == "InventoryDiscarded");
+                a.ActionType == AuditActionTypes.InventoryQuantityChanged
+                || a.ActionType == AuditActionTypes.InventoryTransferred
+                || a.ActionType == AuditActionTypes.InventoryDiscarded);
 
         // Null, empty or whitespace-only text applies no summary filter; otherwise leading and
         // trailing spaces are trimmed before matching.
@@ -117,9 +118,9 @@ public sealed class AuditQueryAppService
         IQueryable<AuditEvent> q = db.AuditEvents.AsNoTracking()
             .Where(a => a.CompanyId == companyId)
             .Where(a =>
-                a.ActionType == "InventoryQuantityChanged"
-                || a.ActionType == "InventoryTransferred"
-                || a.ActionType == "InventoryDiscarded");
+                a.ActionType == AuditActionTypes.InventoryQuantityChanged
+                || a.ActionType == AuditActionTypes.InventoryTransferred
+                || a.ActionType == AuditActionTypes.InventoryDiscarded);
 
         if (!string.IsNullOrWhiteSpace(summaryContains))
         {

@@ -1,7 +1,9 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using TorraNex.Core.Audit;
 using TorraNex.Core.Entities;
+using TorraNex.Core.Legal;
 using TorraNex.Core.Enums;
 using TorraNex.Core.Session;
 using TorraNex.Core.Validation;
@@ -62,13 +64,13 @@ public sealed class AuthAppService
             RecoveryKeyHash = PasswordHasher.HashPassword(recoveryPlain),
             CreatedAtUtc = now,
             UpdatedAtUtc = now,
-            AcceptedTermsVersion = "terms-2026-04-09",
-            AcceptedPrivacyVersion = "privacy-2026-04-09",
+            AcceptedTermsVersion = BundledLegalVersions.Terms,
+            AcceptedPrivacyVersion = BundledLegalVersions.Privacy,
             LegalAcceptedAtUtc = now
         });
-        _audit.Append(db, null, userId, "UserRegistered", "User", userId, "User registered.");
-        _audit.Append(db, null, userId, "TermsAccepted", "Legal", null, "Terms accepted at registration (terms-2026-04-09).");
-        _audit.Append(db, null, userId, "PrivacyAccepted", "Legal", null, "Privacy accepted at registration (privacy-2026-04-09).");
+        _audit.Append(db, null, userId, AuditActionTypes.UserRegistered, "User", userId, "User registered.");
+        _audit.Append(db, null, userId, AuditActionTypes.TermsAccepted, "Legal", null, $"Terms accepted at registration ({BundledLegalVersions.Terms}).");
+        _audit.Append(db, null, userId, AuditActionTypes.PrivacyAccepted, "Legal", null, $"Privacy accepted at registration ({BundledLegalVersions.Privacy}).");
         // The user row and all three audit rows go in one SaveChanges, so they are stored together
         // or none of them is.
         db.SaveChanges();
@@ -124,7 +126,7 @@ public sealed class AuthAppService
             CreatedAtUtc = now,
             UpdatedAtUtc = now
         });
-        _audit.Append(db, companyId, userId, "SuperUserBootstrap", "Company", companyId, "Company created for user.");
+        _audit.Append(db, companyId, userId, AuditActionTypes.SuperUserBootstrap, "Company", companyId, "Company created for user.");
         // The company, the SuperUser membership, the system "General" category and the "Main" site
         // are saved in one call, so a new company never exists without its owner membership and
         // default records.
@@ -213,7 +215,7 @@ public sealed class AuthAppService
                 db,
                 null,
                 null,
-                "LoginFailed",
+                AuditActionTypes.LoginFailed,
                 "User",
                 null,
                 "Failed login attempt.",
@@ -239,7 +241,7 @@ public sealed class AuthAppService
         {
             if (rememberMe)
             {
-                var rememberCompanyRaw = _prefs.Get("auth.remember_company_id");
+                var rememberCompanyRaw = _prefs.Get(PreferenceKeys.RememberCompanyId);
                 // A remembered id that does not parse or is no longer among the user's memberships
                 // falls back to the first company rather than failing sign-in.
                 if (Guid.TryParse(rememberCompanyRaw, out var remembered) &&
@@ -270,24 +272,24 @@ public sealed class AuthAppService
             LastActivityUtc = now
         };
 
-        _audit.Append(db, activeCompanyId, user.Id, "LoginSuccess", "User", user.Id, "User signed in.");
+        _audit.Append(db, activeCompanyId, user.Id, AuditActionTypes.LoginSuccess, "User", user.Id, "User signed in.");
         db.SaveChanges();
 
         // Preferences are written only after the login audit row is saved. Turning remember-me off
         // clears the stored username and company as well.
         if (rememberMe)
         {
-            _prefs.Set("auth.remember_me", "1");
-            _prefs.Set("auth.remember_username", user.EmailOrUsername);
+            _prefs.Set(PreferenceKeys.RememberMeEnabled, "1");
+            _prefs.Set(PreferenceKeys.RememberUsername, user.EmailOrUsername);
             // With no company the stored value is empty, which fails Guid.TryParse at the next
             // sign-in and falls back to the first company.
-            _prefs.Set("auth.remember_company_id", activeCompanyId?.ToString() ?? string.Empty);
+            _prefs.Set(PreferenceKeys.RememberCompanyId, activeCompanyId?.ToString() ?? string.Empty);
         }
         else
         {
-            _prefs.Set("auth.remember_me", "0");
-            _prefs.Set("auth.remember_username", string.Empty);
-            _prefs.Set("auth.remember_company_id", string.Empty);
+            _prefs.Set(PreferenceKeys.RememberMeEnabled, "0");
+            _prefs.Set(PreferenceKeys.RememberUsername, string.Empty);
+            _prefs.Set(PreferenceKeys.RememberCompanyId, string.Empty);
         }
 
         return true;
@@ -334,7 +336,7 @@ public sealed class AuthAppService
             db,
             companyId == default ? null : companyId,
             user.Id,
-            "PasswordResetWithRecovery",
+            AuditActionTypes.PasswordResetWithRecovery,
             "User",
             user.Id,
             "Password reset using recovery key.");
@@ -389,7 +391,7 @@ public sealed class AuthAppService
             db,
             companyId == default ? null : companyId,
             user.Id,
-            "PasswordChanged",
+            AuditActionTypes.PasswordChanged,
             "User",
             user.Id,
             "Password changed while signed in.");
@@ -404,7 +406,7 @@ public sealed class AuthAppService
             db,
             state.ActiveCompanyId,
             state.UserId,
-            "SessionEnded",
+            AuditActionTypes.SessionEnded,
             "Session",
             null,
             reason);
@@ -420,7 +422,7 @@ public sealed class AuthAppService
             db,
             toCompanyId,
             state.UserId,
-            "ActiveCompanyChanged",
+            AuditActionTypes.ActiveCompanyChanged,
             "Session",
             toCompanyId,
             "Active company changed.",

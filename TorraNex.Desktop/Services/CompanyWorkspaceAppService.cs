@@ -1,4 +1,5 @@
 using System.Text.Json;
+using TorraNex.Core.Audit;
 using TorraNex.Core.Entities;
 using TorraNex.Core.Enums;
 using TorraNex.Data;
@@ -47,7 +48,7 @@ public sealed class CompanyWorkspaceAppService
         {
             // The deletion audit row is filed under no company, so the delete of the company's
             // audit rows below leaves it in place.
-            _audit.Append(db, null, actingUserId, "CompanyDeleted", "Company", companyId, $"Company deleted: {cname}", JsonSerializer.Serialize(new { companyId, name = cname }));
+            _audit.Append(db, null, actingUserId, AuditActionTypes.CompanyDeleted, "Company", companyId, $"Company deleted: {cname}", JsonSerializer.Serialize(new { companyId, name = cname }));
             db.SaveChanges();
 
             // Bulk deletes bypass the change tracker and run immediately, so dependent rows go
@@ -125,7 +126,7 @@ public sealed class CompanyWorkspaceAppService
 
         // Queued on the tracked context; it is written by SaveChanges, after the bulk delete, and
         // both are committed together.
-        _audit.Append(db, companyId, actingUserId, "UserLeftCompany", nameof(CompanyMembership), companyId, $"User left company: {company.Name}", null);
+        _audit.Append(db, companyId, actingUserId, AuditActionTypes.UserLeftCompany, nameof(CompanyMembership), companyId, $"User left company: {company.Name}", null);
         db.CompanyMemberships.Where(m => m.UserId == actingUserId && m.CompanyId == companyId).ExecuteDelete();
         db.SaveChanges();
         tx.Commit();

@@ -1,3 +1,4 @@
+using TorraNex.Core.Audit;
 using TorraNex.Data;
 using TorraNex.Core.Entities;
 using TorraNex.Core.Enums;
@@ -80,7 +81,7 @@ public sealed class ImportExportAppService
         wb.SaveAs(path);
 
         using var db = _factory.CreateDbContext();
-        _audit.Append(db, companyId, userId, "InventoryExportedExcel", nameof(Company), companyId,
+        _audit.Append(db, companyId, userId, AuditActionTypes.InventoryExportedExcel, nameof(Company), companyId,
             "Inventory exported to Excel: " + Path.GetFileName(path));
         db.SaveChanges();
     }
@@ -205,7 +206,7 @@ public sealed class ImportExportAppService
         wb.SaveAs(path);
 
         using var db = _factory.CreateDbContext();
-        _audit.Append(db, companyId, userId, "AuditTrailExportedExcel", nameof(Company), companyId,
+        _audit.Append(db, companyId, userId, AuditActionTypes.AuditTrailExportedExcel, nameof(Company), companyId,
             $"Audit trail exported to Excel: {Path.GetFileName(path)} ({rows.Count} rows)");
         db.SaveChanges();
     }
@@ -292,7 +293,7 @@ public sealed class ImportExportAppService
                 });
             }
 
-            _audit.Append(db, companyId, userId, "CategoriesImportedFromFile", nameof(Company), companyId,
+            _audit.Append(db, companyId, userId, AuditActionTypes.CategoriesImportedFromFile, nameof(Company), companyId,
                 "Categories imported: " + Path.GetFileName(path));
             // Pending adds and edits are saved only here. Until then, the duplicate checks see rows
             // added or renamed earlier in this import through the context's Local view.
@@ -360,7 +361,7 @@ public sealed class ImportExportAppService
                 });
             }
 
-            _audit.Append(db, companyId, userId, "SitesImportedFromFile", nameof(Company), companyId,
+            _audit.Append(db, companyId, userId, AuditActionTypes.SitesImportedFromFile, nameof(Company), companyId,
                 "Sites imported: " + Path.GetFileName(path));
             db.SaveChanges();
             tx.Commit();
@@ -471,7 +472,7 @@ public sealed class ImportExportAppService
                 }
             }
 
-            _audit.Append(db, companyId, userId, "ItemsImportedFromFile", nameof(Company), companyId,
+            _audit.Append(db, companyId, userId, AuditActionTypes.ItemsImportedFromFile, nameof(Company), companyId,
                 "Items imported: " + Path.GetFileName(path));
             db.SaveChanges();
             tx.Commit();
@@ -581,7 +582,7 @@ public sealed class ImportExportAppService
                 }
             }
 
-            _audit.Append(db, companyId, userId, "InventoryImportedFromFile", nameof(Company), companyId,
+            _audit.Append(db, companyId, userId, AuditActionTypes.InventoryImportedFromFile, nameof(Company), companyId,
                 "Inventory quantities imported: " + Path.GetFileName(path));
             db.SaveChanges();
             tx.Commit();

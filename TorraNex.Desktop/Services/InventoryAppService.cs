@@ -1,4 +1,5 @@
 using System.Text.Json;
+using TorraNex.Core.Audit;
 using TorraNex.Core.Entities;
 using TorraNex.Core.Enums;
 using TorraNex.Core.Security;
@@ -143,7 +144,7 @@ public sealed class InventoryAppService
             db,
             companyId,
             userId,
-            "InventoryQuantityChanged",
+            AuditActionTypes.InventoryQuantityChanged,
             "Item",
             itemId,
             $"Quantity at {site.Name}: {oldQty} → {newQty}",
@@ -217,7 +218,7 @@ public sealed class InventoryAppService
                     db,
                     companyId,
                     userId,
-                    "InventoryTransferred",
+                    AuditActionTypes.InventoryTransferred,
                     "StockMovement",
                     movementId,
                     $"Transfer {quantity} from {fromSite.Name} to {toSite.Name}",
@@ -297,7 +298,7 @@ public sealed class InventoryAppService
                     db,
                     companyId,
                     userId,
-                    "InventoryDiscarded",
+                    AuditActionTypes.InventoryDiscarded,
                     "StockMovement",
                     movementId,
                     $"Discarded {quantity} at {site.Name}: {brief}",
@@ -359,7 +360,7 @@ public sealed class InventoryAppService
         var old = c.AllowNegativeStock;
         c.AllowNegativeStock = allow;
         c.UpdatedAtUtc = DateTimeOffset.UtcNow;
-        _audit.Append(db, companyId, userId, "AllowNegativeStockToggled", "Company", companyId,
+        _audit.Append(db, companyId, userId, AuditActionTypes.AllowNegativeStockToggled, "Company", companyId,
             $"AllowNegativeStock: {old} → {allow}", null);
         db.SaveChanges();
     }

@@ -1,12 +1,14 @@
+using TorraNex.Core.Audit;
 using TorraNex.Core.Entities;
+using TorraNex.Core.Legal;
 using TorraNex.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace TorraNex.Desktop.Services;
 
 /// <summary>
-/// Tracks which terms and privacy versions a user accepted; the current versions are the string
-/// literals compared and written below.
+/// Tracks which terms and privacy versions a user accepted; the current versions are
+/// <see cref="BundledLegalVersions"/>.
 /// </summary>
 public sealed class LegalAppService
 {
@@ -29,8 +31,8 @@ public sealed class LegalAppService
         // require acceptance; companyId is not consulted here.
         return string.IsNullOrEmpty(user.AcceptedTermsVersion)
             || string.IsNullOrEmpty(user.AcceptedPrivacyVersion)
-            || user.AcceptedTermsVersion != "terms-2026-04-09"
-            || user.AcceptedPrivacyVersion != "privacy-2026-04-09";
+            || user.AcceptedTermsVersion != BundledLegalVersions.Terms
+            || user.AcceptedPrivacyVersion != BundledLegalVersions.Privacy;
     }
 
     public LegalAcceptanceUiContext GetAcceptanceUiContext(Guid userId, Guid companyId)
@@ -45,8 +47,8 @@ public sealed class LegalAppService
         var termsStored = !string.IsNullOrEmpty(user.AcceptedTermsVersion);
         var privacyStored = !string.IsNullOrEmpty(user.AcceptedPrivacyVersion);
         var fullyAccepted = termsStored && privacyStored
-            && user.AcceptedTermsVersion == "terms-2026-04-09"
-            && user.AcceptedPrivacyVersion == "privacy-2026-04-09";
+            && user.AcceptedTermsVersion == BundledLegalVersions.Terms
+            && user.AcceptedPrivacyVersion == BundledLegalVersions.Privacy;
         if (fullyAccepted)
             return new LegalAcceptanceUiContext(false, false, false);
 
@@ -54,12 +56,12 @@ public sealed class LegalAppService
         // current one.
         var fullyOutdated = termsStored
             && privacyStored
-            && (user.AcceptedTermsVersion != "terms-2026-04-09"
-                || user.AcceptedPrivacyVersion != "privacy-2026-04-09");
+            && (user.AcceptedTermsVersion != BundledLegalVersions.Terms
+                || user.AcceptedPrivacyVersion != BundledLegalVersions.Privacy);
         // Each flag marks a document that was accepted before but in another version; a
         // never-accepted document stays false.
-        var termsUpdated = termsStored && user.AcceptedTermsVersion != "terms-2026-04-09";
-        var privacyUpdated = privacyStored && user.AcceptedPrivacyVersion != "privacy-2026-04-09";
+        var termsUpdated = termsStored && user.AcceptedTermsVersion != BundledLegalVersions.Terms;
+        var privacyUpdated = privacyStored && user.AcceptedPrivacyVersion != BundledLegalVersions.Privacy;
         return new LegalAcceptanceUiContext(fullyOutdated, termsUpdated, privacyUpdated);
     }
 
@@ -71,8 +73,8 @@ public sealed class LegalAppService
         var user = db.Users.First(u => u.Id == userId);
         var now = DateTimeOffset.UtcNow;
 
-        user.AcceptedTermsVersion = "terms-2026-04-09";
-        user.AcceptedPrivacyVersion = "privacy-2026-04-09";
+        user.AcceptedTermsVersion = BundledLegalVersions.Terms;
+        user.AcceptedPrivacyVersion = BundledLegalVersions.Privacy;
         user.LegalAcceptedAtUtc = now;
         user.UpdatedAtUtc = now;
 
@@ -87,22 +89,22 @@ public sealed class LegalAppService
                 Id = Guid.NewGuid(),
                 UserId = userId,
                 CompanyId = companyId,
-                AcceptedTermsVersion = "terms-2026-04-09",
-                AcceptedPrivacyVersion = "privacy-2026-04-09",
+                AcceptedTermsVersion = BundledLegalVersions.Terms,
+                AcceptedPrivacyVersion = BundledLegalVersions.Privacy,
                 AcceptedAtUtc = now
             });
         }
         else
         {
-            acceptance.AcceptedTermsVersion = "terms-2026-04-09";
-            acceptance.AcceptedPrivacyVersion = "privacy-2026-04-09";
+            acceptance.AcceptedTermsVersion = BundledLegalVersions.Terms;
+            acceptance.AcceptedPrivacyVersion = BundledLegalVersions.Privacy;
             acceptance.AcceptedAtUtc = now;
         }
 
         // Audit entries go into the same context, so they are saved together with the acceptance
         // by the single SaveChanges below.
-        _audit.Append(db, companyId, userId, "TermsAccepted", "Legal", null, "Terms accepted (terms-2026-04-09).");
-        _audit.Append(db, companyId, userId, "PrivacyAccepted", "Legal", null, "Privacy accepted (privacy-2026-04-09).");
+        _audit.Append(db, companyId, userId, AuditActionTypes.TermsAccepted, "Legal", null, $"Terms accepted ({BundledLegalVersions.Terms}).");
+        _audit.Append(db, companyId, userId, AuditActionTypes.PrivacyAccepted, "Legal", null, $"Privacy accepted ({BundledLegalVersions.Privacy}).");
         db.SaveChanges();
     }
 }

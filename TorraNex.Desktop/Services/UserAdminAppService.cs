@@ -1,3 +1,4 @@
+using TorraNex.Core.Audit;
 using TorraNex.Core.Entities;
 using TorraNex.Core.Enums;
 using TorraNex.Core.Security;
@@ -149,7 +150,7 @@ public sealed class UserAdminAppService
             db,
             companyId,
             actorUserId,
-            "MembershipAdded",
+            AuditActionTypes.MembershipAdded,
             "CompanyMembership",
             user.Id,
             $"Added {user.EmailOrUsername} as {newRole}.",
@@ -193,7 +194,7 @@ public sealed class UserAdminAppService
             db,
             companyId,
             actorUserId,
-            "MembershipRemoved",
+            AuditActionTypes.MembershipRemoved,
             "CompanyMembership",
             targetUserId,
             $"Removed {email} from the company.",
@@ -272,7 +273,7 @@ public sealed class UserAdminAppService
             db,
             companyId,
             actorUserId,
-            "MembershipRoleChanged",
+            AuditActionTypes.MembershipRoleChanged,
             "CompanyMembership",
             targetUserId,
             $"Role changed: {oldRole} → {newRole}.",

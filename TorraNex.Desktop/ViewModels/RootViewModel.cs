@@ -50,7 +50,7 @@ public partial class RootViewModel : ViewModelBase
         _suppressThemePersistence = true;
         try
         {
-            var stored = ThemePreference.Normalize(_prefs.Get("ui.theme"));
+            var stored = ThemePreference.Normalize(_prefs.Get(PreferenceKeys.Theme));
             IsDarkMode = stored == "Dark";
         }
         finally
@@ -123,7 +123,7 @@ public partial class RootViewModel : ViewModelBase
         if (_suppressThemePersistence)
             return;
 
-        _prefs.Set("ui.theme", value ? "Dark" : "Light");
+        _prefs.Set(PreferenceKeys.Theme, value ? "Dark" : "Light");
         ThemeApplier.Apply(value ? "Dark" : "Light");
     }
 }
