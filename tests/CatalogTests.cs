@@ -97,7 +97,7 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal("Hand tools", Assert.Single(items.Rows).CategoryName);
 
         items.OpenCategoriesModalCommand.Execute(null);
-        cats.EditCommand.Execute(cats.FilteredItems.Single(r => r.Name == "Spare"));
+        cats.DeleteCommand.Execute(cats.FilteredItems.Single(r => r.Name == "Spare"));
         Assert.Equal(["General", "Hand tools"], cats.FilteredItems.Select(r => r.Name));
     }
 
@@ -113,7 +113,7 @@ public sealed class CatalogTests : IDisposable
         AddItem(items, "HAM-1", "Hammer", "Tools");
 
         items.OpenCategoriesModalCommand.Execute(null);
-        cats.EditCommand.Execute(cats.FilteredItems.Single(r => r.Name == "Tools"));
+        cats.DeleteCommand.Execute(cats.FilteredItems.Single(r => r.Name == "Tools"));
         Assert.Contains("still has items", cats.FormMessage);
 
         var general = Assert.Single(cats.FilteredItems, r => r.IsDefault);

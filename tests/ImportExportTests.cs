@@ -99,10 +99,10 @@ public sealed class ImportExportTests : IDisposable
         Assert.Equal(4m, Quantities()[annex]);
 
         vm.FilePath = Write("sites.csv", "Name\nYard\nyard\n");
-        vm.ImportSecondGroupCommand.Execute(null);
+        vm.ImportSitesCommand.Execute(null);
         Assert.Equal("Row 3: a site with this name already exists.", vm.StatusMessage);
         vm.FilePath = Write("categories.csv", "Name\nTools\nTOOLS\n");
-        vm.ImportFirstGroupCommand.Execute(null);
+        vm.ImportCategoriesCommand.Execute(null);
         Assert.Equal("Row 3: a category with this name already exists.", vm.StatusMessage);
         Assert.DoesNotContain(_app.Get<InventoryAppService>().GetSitesForCompany(cid), x => x.Name == "Yard");
         Assert.DoesNotContain(catalog.ListCategories(cid, _s.UserId, _s.ActiveRole), c => c.Name == "Tools");
@@ -114,7 +114,7 @@ public sealed class ImportExportTests : IDisposable
         var vm = Seed();
         vm.FilePath = Write("items.csv",
             "Code,Name,CategoryName,Uom,IsConsumable\n\"BOLT-2\",\"Bolt, large \"\"M8\"\"\", General ,BOX,yes");
-        vm.ImportThirdGroupCommand.Execute(null);
+        vm.ImportItemsCommand.Execute(null);
 
         var row = _app.Get<InventoryAppService>().LoadItems(_s.ActiveCompanyId!.Value, _s.UserId, "BOLT-2", _s.ActiveRole).Single();
         Assert.Equal(("Bolt, large \"M8\"", "General", "BOX", true), (row.Name, row.CategoryName, row.Uom, row.IsConsumable));

@@ -134,10 +134,10 @@ public sealed class InventoryTests : IDisposable
         sites.OpenSitesCommand.Execute(null);
         CatalogSitesViewModel vm = sites.SitesViewModel!;
 
-        vm.WantLocationKeyword = "main";
+        vm.NewSiteName = "main";
         vm.AddSiteCommand.Execute(null);
         Assert.Equal("A site with this name already exists.", vm.SaveResultMessage);
-        vm.WantLocationKeyword = "Yard";
+        vm.NewSiteName = "Yard";
         vm.AddSiteCommand.Execute(null);
         Assert.Equal(3, vm.SiteRows.Count);
 
@@ -146,7 +146,7 @@ public sealed class InventoryTests : IDisposable
         vm.SearchText = "back";
         Assert.Equal("Back yard", Assert.Single(vm.SiteRows).Name);
 
-        vm.ExportYearCommand.Execute(null);
+        vm.ExportSitesCommand.Execute(null);
         string message = vm.SaveResultMessage!;
         string path = message[(message.IndexOf(" to ") + 4)..];
         Assert.True(File.Exists(path), message);

@@ -18,13 +18,13 @@ public partial class CatalogCategoriesViewModel : ViewModelBase
     private readonly List<CatalogCategoryGridRow> _rows = new();
 
     public string BadgeText => _ui.T("CatalogCategoriesBadge");
-    public string StatusText => _ui.T("CatalogCategoriesHint");
+    public string HintText => _ui.T("CatalogCategoriesHint");
     public string SearchPlaceholder => _ui.T("CatalogCategoriesSearchPlaceholder");
     public string AddButtonText => _ui.T("CatalogCategoriesAdd");
     public string NewCategoryPlaceholder => _ui.T("CatalogCategoriesNewPlaceholder");
     public string NameColumnHeader => _ui.T("InvColName");
     public string ActionColumnHeader => _ui.T("InvColAction");
-    public string ActionText => _ui.T("CatalogCategoriesDelete");
+    public string DeleteText => _ui.T("CatalogCategoriesDelete");
     public string CancelText => _ui.T("CatalogCategoriesCancel");
     public string PrimaryActionText => _ui.T("CatalogCategoriesSave");
 
@@ -80,7 +80,7 @@ public partial class CatalogCategoriesViewModel : ViewModelBase
 
     /// <summary>The row's action: deletes the category (the view hides it on the system row).</summary>
     [RelayCommand]
-    private void Edit(CatalogCategoryGridRow? row)
+    private void Delete(CatalogCategoryGridRow? row)
     {
         if (row != null)
             Run(s => _catalog.DeleteCategory(s.GetRequiredCompanyId(), s.UserId, s.ActiveRole, row.Id), "CatalogCategoriesDeleted", null);

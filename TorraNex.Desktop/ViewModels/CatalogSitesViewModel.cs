@@ -24,7 +24,7 @@ public partial class CatalogSitesViewModel : ViewModelBase
     public string SearchWatermark => _ui.T("CatalogSitesSearchPlaceholder");
     public string ExportButtonLabel => _ui.T("CatalogSitesExport");
     public string SitesPageHint => _ui.T("CatalogSitesHint");
-    public string WantLocationWatermark => _ui.T("CatalogSitesNewPlaceholder");
+    public string NewSitePlaceholder => _ui.T("CatalogSitesNewPlaceholder");
     public string NameColumnHeader => _ui.T("InvColName");
     public string ActionColumnHeader => _ui.T("InvColAction");
     public string DeleteRowActionLabel => _ui.T("CatalogSitesDelete");
@@ -36,7 +36,7 @@ public partial class CatalogSitesViewModel : ViewModelBase
 
     [ObservableProperty] private string _searchText = "";
     /// <summary>The name of the site to add.</summary>
-    [ObservableProperty] private string _wantLocationKeyword = "";
+    [ObservableProperty] private string _newSiteName = "";
     [ObservableProperty] private string? _saveResultMessage;
 
     public CatalogSitesViewModel(
@@ -57,7 +57,7 @@ public partial class CatalogSitesViewModel : ViewModelBase
     public void Refresh()
     {
         SearchText = "";
-        WantLocationKeyword = "";
+        NewSiteName = "";
         SaveResultMessage = null;
         Reload();
     }
@@ -82,8 +82,8 @@ public partial class CatalogSitesViewModel : ViewModelBase
     [RelayCommand]
     private void AddSite()
     {
-        if (Change(s => _catalog.CreateSite(s.GetRequiredCompanyId(), s.UserId, s.ActiveRole, WantLocationKeyword), "CatalogSitesCreated"))
-            WantLocationKeyword = "";
+        if (Change(s => _catalog.CreateSite(s.GetRequiredCompanyId(), s.UserId, s.ActiveRole, NewSiteName), "CatalogSitesCreated"))
+            NewSiteName = "";
     }
 
     [RelayCommand]
@@ -108,7 +108,7 @@ public partial class CatalogSitesViewModel : ViewModelBase
     }, "CatalogSitesSaved");
 
     [RelayCommand]
-    private void ExportYear()
+    private void ExportSites()
     {
         string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
         string path = Path.Combine(folder, $"TorraNex-sites-{DateTime.Now:yyyy-MM-dd-HHmmss}.xlsx");

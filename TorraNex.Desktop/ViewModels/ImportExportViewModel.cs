@@ -29,9 +29,9 @@ public partial class ImportExportViewModel : ViewModelBase
     public string ReportPathPlaceholder => _ui.T("ImportExportReportPathPlaceholder");
     public string DataSectionTitle => _ui.T("ImportExportDataSection");
     public string DataSectionDescription => _ui.T("ImportExportDataSectionDescription");
-    public string FirstGroupTitle => _ui.T("ImportExportCategories");
-    public string SecondGroupTitle => _ui.T("ImportExportSites");
-    public string ThirdGroupTitle => _ui.T("ImportExportItems");
+    public string CategoriesTitle => _ui.T("ImportExportCategories");
+    public string SitesTitle => _ui.T("ImportExportSites");
+    public string ItemsTitle => _ui.T("ImportExportItems");
 
     // Each section follows the rule its service calls check.
     public bool IsFileSectionVisible => Permissions.CanExportInventory(Role);
@@ -74,22 +74,22 @@ public partial class ImportExportViewModel : ViewModelBase
         AuditTrailViewModel.LocalDayEnd(ToDate) ?? DateTimeOffset.MaxValue, null));
 
     [RelayCommand]
-    private void ExportFirstGroup() => Run(FilePath, "ImportExportExported", _io.ExportCategoriesExcel);
+    private void ExportCategories() => Run(FilePath, "ImportExportExported", _io.ExportCategoriesExcel);
 
     [RelayCommand]
-    private void ImportFirstGroup() => Run(FilePath, "ImportExportImported", _io.ImportCategoriesFromFile);
+    private void ImportCategories() => Run(FilePath, "ImportExportImported", _io.ImportCategoriesFromFile);
 
     [RelayCommand]
-    private void ExportSecondGroup() => Run(FilePath, "ImportExportExported", _io.ExportSitesExcel);
+    private void ExportSites() => Run(FilePath, "ImportExportExported", _io.ExportSitesExcel);
 
     [RelayCommand]
-    private void ImportSecondGroup() => Run(FilePath, "ImportExportImported", _io.ImportSitesFromFile);
+    private void ImportSites() => Run(FilePath, "ImportExportImported", _io.ImportSitesFromFile);
 
     [RelayCommand]
-    private void ExportThirdGroup() => Run(FilePath, "ImportExportExported", _io.ExportItemsExcel);
+    private void ExportItems() => Run(FilePath, "ImportExportExported", _io.ExportItemsExcel);
 
     [RelayCommand]
-    private void ImportThirdGroup() => Run(FilePath, "ImportExportImported", _io.ImportItemsFromFile);
+    private void ImportItems() => Run(FilePath, "ImportExportImported", _io.ImportItemsFromFile);
 
     /// <summary>
     /// Calls the service for the session's company and role; the outcome, or the error's message,
