@@ -1,5 +1,4 @@
 using TorraNex.Core.Entities;
-using Microsoft.EntityFrameworkCore;
 
 namespace TorraNex.Data
 {

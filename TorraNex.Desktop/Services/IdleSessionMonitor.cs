@@ -1,5 +1,4 @@
 using Avalonia.Threading;
-using TorraNex.Core.Entities;
 
 namespace TorraNex.Desktop.Services;
 

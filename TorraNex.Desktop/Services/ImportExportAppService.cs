@@ -4,11 +4,7 @@ using TorraNex.Core.Entities;
 using TorraNex.Core.Enums;
 using TorraNex.Core.Security;
 using ClosedXML.Excel;
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using Microsoft.EntityFrameworkCore;
 
 namespace TorraNex.Desktop.Services;

@@ -1,9 +1,5 @@
 using ClosedXML.Excel;
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace TorraNex.Desktop.Services;

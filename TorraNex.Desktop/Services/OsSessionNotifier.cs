@@ -1,5 +1,4 @@
 using Avalonia.Threading;
-using TorraNex.Core.Security;
 using Microsoft.Win32;
 
 namespace TorraNex.Desktop.Services;

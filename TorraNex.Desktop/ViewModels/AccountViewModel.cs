@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using Avalonia.Threading;
 using TorraNex.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using TorraNex.Core.Models;
 using TorraNex.Core.Enums;
-using TorraNex.Desktop.Infrastructure;
 using TorraNex.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

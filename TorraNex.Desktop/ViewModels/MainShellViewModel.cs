@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using TorraNex.Core.Security;
 using TorraNex.Desktop.Infrastructure;
 using TorraNex.Desktop.Services;

@@ -1,15 +1,8 @@
-using System;
-using System.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-
 namespace TorraNex.Desktop.ViewModels;
 
 using System;
-using System.Linq;
-using Avalonia.Collections;
 using TorraNex.Desktop.Infrastructure;
 using TorraNex.Desktop.Services;
-using TorraNex.Resources;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 

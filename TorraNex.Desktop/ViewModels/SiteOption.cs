@@ -1,7 +1,3 @@
-using TorraNex.Core.Models;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-
 namespace TorraNex.Desktop.ViewModels;
 
 /// <summary>

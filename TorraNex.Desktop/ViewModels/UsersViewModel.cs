@@ -5,9 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using TorraNex.Core.Enums;
 using TorraNex.Core.Security;
-using TorraNex.Desktop.Infrastructure;
 using TorraNex.Desktop.Services;
-using TorraNex.Resources;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,14 +1,9 @@
-using System;
-using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Avalonia.Interactivity;
-using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Automation;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
@@ -18,19 +13,11 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Media.Immutable;
 using TorraNex.Desktop.ViewModels;
-using Avalonia.Controls.Platform;
-using Avalonia.LogicalTree;
 using Material.Icons.Avalonia;
 using MaterialIconKind = Material.Icons.MaterialIconKind;
 using Path = Avalonia.Controls.Shapes.Path;
 using TorraNex.Desktop.Converters;
 using TorraNex.Desktop.Infrastructure;
-using Avalonia.Platform.Storage;
-using TorraNex.Core;
-using TorraNex.Data;
-using TorraNex.Desktop.Services;
-using Microsoft.EntityFrameworkCore;
-using Material.Icons;
 
 namespace TorraNex.Desktop.Views;
 
