@@ -59,7 +59,7 @@ public sealed class AuditQueryAppService
         // null.
         var joined = q.GroupJoin(
             db.Users.AsNoTracking(),
-            a => (Guid?)a.ActorUserId,
+            a => a.ActorUserId,
             u => (Guid?)u.Id,
             (a, actors) => new { a, actors })
             .SelectMany(t => t.actors.DefaultIfEmpty(), (t, u) => new
@@ -130,7 +130,7 @@ public sealed class AuditQueryAppService
 
         var joined = q.GroupJoin(
             db.Users.AsNoTracking(),
-            a => (Guid?)a.ActorUserId,
+            a => a.ActorUserId,
             u => (Guid?)u.Id,
             (a, actors) => new { a, actors })
             .SelectMany(t => t.actors.DefaultIfEmpty(), (t, u) => new
@@ -145,7 +145,7 @@ public sealed class AuditQueryAppService
                 t.a.Summary
             })
             .ToList()
-            .Where(x => PassesUtcRange(x.OccurredAtUtc, fromUtc, toUtc))
+            .Where(x => PassesUtc(x.OccurredAtUtc, fromUtc, toUtc))
             .OrderByDescending(x => x.OccurredAtUtc);
 
         return joined.Select(x => new AuditRowDto(
@@ -163,16 +163,6 @@ public sealed class AuditQueryAppService
     /// A null bound leaves that side open; both nulls accept every event.
     /// </summary>
     internal static bool PassesUtc(DateTimeOffset occurred, DateTimeOffset? from, DateTimeOffset? to)
-    {
-        // Inclusive bounds.
-        if (from.HasValue && occurred < from.Value)
-            return false;
-        if (to.HasValue && occurred > to.Value)
-            return false;
-        return true;
-    }
-
-    internal static bool PassesUtcRange(DateTimeOffset occurred, DateTimeOffset? from, DateTimeOffset? to)
     {
         // Inclusive bounds.
         if (from.HasValue && occurred < from.Value)

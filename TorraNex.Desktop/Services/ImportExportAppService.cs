@@ -243,7 +243,7 @@ public sealed class ImportExportAppService
 
                 // An Id counts as existing only if it belongs to this company. An Id owned by
                 // another company falls through to the create path and is then rejected as already
-                // in use at line 250.
+                // in use by the Id check there.
                 if (rowId != Guid.Empty && db.Categories.Any(c => c.Id == rowId && c.CompanyId == companyId))
                 {
                     var existing = db.Categories.First(c => c.Id == rowId && c.CompanyId == companyId);

@@ -198,7 +198,7 @@ public sealed class InventoryAppService
                 ApplyQuantityDelta(db, company, itemId, toSiteId, quantity, now);
 
                 var movementId = Guid.NewGuid();
-                var mv = new StockMovement
+                db.StockMovements.Add(new StockMovement
                 {
                     Id = movementId,
                     CompanyId = companyId,
@@ -211,8 +211,7 @@ public sealed class InventoryAppService
                     ReasonCode = null,
                     OccurredAtUtc = now,
                     ActorUserId = userId
-                };
-                db.StockMovements.Add(mv);
+                });
 
                 _audit.Append(
                     db,

@@ -75,7 +75,7 @@ public sealed class UserAdminAppService
 
         // Existing members of this company are excluded, and at most 30 hits come back in username
         // order.
-        var users = db.Users
+        return db.Users
             .AsNoTracking()
             .Where(u => u.EmailOrUsername.ToLower().Contains(needle))
             .Where(u => !db.CompanyMemberships.Any(m => m.UserId == u.Id && m.CompanyId == companyId))
@@ -83,8 +83,6 @@ public sealed class UserAdminAppService
             .Take(30)
             .Select(u => new UserSearchHit(u.Id, u.EmailOrUsername))
             .ToList();
-
-        return users;
     }
 
     public void AddRegisteredMember(

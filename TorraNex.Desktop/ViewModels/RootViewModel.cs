@@ -89,8 +89,8 @@ public partial class RootViewModel : ViewModelBase
             return;
         }
 
-        var companyIdOut = s.GetRequiredCompanyId();
-        if (_legal.NeedsAcceptance(s.UserId, companyIdOut))
+        var companyId = s.GetRequiredCompanyId();
+        if (_legal.NeedsAcceptance(s.UserId, companyId))
         {
             CurrentPage = _sp.GetRequiredService<LegalAcceptanceViewModel>();
             return;
