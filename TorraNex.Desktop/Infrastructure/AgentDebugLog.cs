@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace TorraNex.Desktop.Infrastructure;
 
 /// <summary>
-/// Escribe líneas NDJSON de diagnóstico en el primer fichero de log accesible.
+/// Writes NDJSON diagnostic lines to the first log file that can be written.
 /// </summary>
 internal static class AgentDebugLog
 {

@@ -5,15 +5,15 @@ using Avalonia.Media;
 
 namespace TorraNex.Desktop.Infrastructure;
 
-/// <summary>Diálogo de confirmación adaptado al tema.</summary>
+/// <summary>Confirmation dialog that follows the theme.</summary>
 public static class ConfirmDialog
 {
-    /// <param name="owner">Ventana padre.</param>
-    /// <param name="title">Título de la ventana.</param>
-    /// <param name="message">Texto principal (admite varias líneas).</param>
-    /// <param name="confirmText">Texto del botón de confirmación.</param>
-    /// <param name="cancelText">Texto del botón de cancelar.</param>
-    /// <returns><c>true</c> si el usuario confirma.</returns>
+    /// <param name="owner">Parent window.</param>
+    /// <param name="title">Window title.</param>
+    /// <param name="message">Main text (may span several lines).</param>
+    /// <param name="confirmText">Text of the confirm button.</param>
+    /// <param name="cancelText">Text of the cancel button.</param>
+    /// <returns><c>true</c> when the user confirms.</returns>
     public static async Task<bool> AskAsync(
         Window? owner,
         string title,

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace TorraNex.Desktop.Legal;
 
-/// <summary>Reparte el texto por párrafos entre columna izquierda y derecha; un único bloque largo se corta a mitad.</summary>
+/// <summary>Divides the text by paragraphs between a left and a right column; a single long block is cut in the middle.</summary>
 public static class LegalReadingSplit
 {
     public static void SplitIntoTwoColumns(string text, out string leftColumn, out string rightColumn)

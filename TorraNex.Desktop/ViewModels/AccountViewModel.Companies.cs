@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace TorraNex.Desktop.ViewModels;
 
 /// <summary>
-/// Daten für eine Zeile im Firmen-Panel der Account-Seite.
+/// Data for one row in the companies panel of the Account page.
 /// </summary>
 public sealed class AccountCompanyRow
 {
