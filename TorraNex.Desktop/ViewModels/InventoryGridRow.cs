@@ -17,7 +17,6 @@ public partial class InventoryGridRow : ObservableObject
     public required string Name { get; init; }
     public required string SiteName { get; init; }
     public required string Unit { get; init; }
-    public string UnitLabel => Unit;
 
     public bool IsQuantityEditable { get; init; }
     /// <summary>The cell's second editor (an amount to add); no row opens it, so it stays hidden.</summary>

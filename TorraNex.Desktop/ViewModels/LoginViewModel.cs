@@ -31,21 +31,19 @@ public partial class LoginViewModel : ViewModelBase
     public bool IsNotBusy => !IsSigningIn;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSignInMode), nameof(ShowStandardSignInUi))]
+    [NotifyPropertyChangedFor(nameof(IsSignInMode))]
     private bool _isRegisterMode;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSignInMode), nameof(ShowStandardSignInUi))]
+    [NotifyPropertyChangedFor(nameof(IsSignInMode))]
     private bool _isRecoveryKeyMode;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSignInMode), nameof(ShowStandardSignInUi))]
+    [NotifyPropertyChangedFor(nameof(IsSignInMode))]
     private bool _isResetMode;
 
-    public bool IsSignInMode => !IsRegisterMode && !IsRecoveryKeyMode && !IsResetMode;
-
     /// <summary>Enter in the e-mail or password box signs in only while the sign-in form is shown.</summary>
-    public bool ShowStandardSignInUi => IsSignInMode;
+    public bool IsSignInMode => !IsRegisterMode && !IsRecoveryKeyMode && !IsResetMode;
 
     /// <summary>Sign-in and reset errors (both panels show it).</summary>
     [ObservableProperty]

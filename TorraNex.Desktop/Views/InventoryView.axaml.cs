@@ -1006,10 +1006,10 @@ public partial class InventoryView : UserControl
             Margin              = new Avalonia.Thickness(8, 0, 0, 0)
         };
         Grid.SetColumn(unitText, 1);
-        unitText.Bind(TextBlock.TextProperty, new Binding("UnitLabel"));
+        unitText.Bind(TextBlock.TextProperty, new Binding("Unit"));
         unitText.Bind(TextBlock.ForegroundProperty, unitText.GetResourceObservable("AppBodyBrush"));
         // The unit column keeps its 56 width even when the label is hidden.
-        unitText.Bind(IsVisibleProperty, new Binding("UnitLabel") { Converter = StringConverters.IsNotNullOrEmpty });
+        unitText.Bind(IsVisibleProperty, new Binding("Unit") { Converter = StringConverters.IsNotNullOrEmpty });
 
         return unitText;
     }

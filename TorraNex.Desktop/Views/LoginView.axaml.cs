@@ -568,7 +568,7 @@ public partial class LoginView : UserControl
         if (e.Key != Key.Enter)
             return;
 
-        if (DataContext is not LoginViewModel vm || !vm.ShowStandardSignInUi)
+        if (DataContext is not LoginViewModel vm || !vm.IsSignInMode)
             return;
 
         if (vm.IsSigningIn)
