@@ -34,7 +34,7 @@ public partial class InventoryView : UserControl
         InitializeComponent();
 
         // Column layout is stored under this key; changing it drops layouts saved earlier.
-        TorraNex.Desktop.Infrastructure.DataGridLayoutPersistence.AttachByName(this, "InventoryGrid", "inventory-v6");
+        DataGridLayoutPersistence.AttachByName(this, "InventoryGrid", "inventory-v6");
 
         AttachedToVisualTree += OnAttachedToVisualTree;
         DetachedFromVisualTree += OnDetachedFromVisualTree;
@@ -70,7 +70,7 @@ public partial class InventoryView : UserControl
     /// cell/row containers (brush <see cref="IImmutableBrush"/> tries to cast to
     /// <see cref="ISolidColorBrush"/>).
     /// Defer one dispatcher tick after selection; re-apply after render so chrome matches on first paint.
-    /// <see cref="TorraNex.Desktop.Infrastructure.WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows"/>
+    /// <see cref="WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows"/>
     /// must SetCurrentValue (not SetValue) on TextElement.Foreground guarded by Is&lt;ISolidColorBrush&gt;.
     /// </summary>
     private void OnInventoryGridSelectionChanged(object? sender, SelectionChangedEventArgs e)
@@ -79,8 +79,8 @@ public partial class InventoryView : UserControl
             return;
         // Posted twice: the Render pass recolours selected rows before the next paint, and the
         // Loaded pass runs again after that render so the first painted frame keeps the colours.
-        Dispatcher.UIThread.Post(() => TorraNex.Desktop.Infrastructure.WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows(grid), DispatcherPriority.Render);
-        Dispatcher.UIThread.Post(() => TorraNex.Desktop.Infrastructure.WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows(grid), DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(() => WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows(grid), DispatcherPriority.Render);
+        Dispatcher.UIThread.Post(() => WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows(grid), DispatcherPriority.Loaded);
     }
 
     private static void OnInventoryGridLayoutUpdated(object? sender, EventArgs e)
@@ -97,7 +97,7 @@ public partial class InventoryView : UserControl
         }
 
         // Transient-safe field text paint pass
-        TorraNex.Desktop.Infrastructure.WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows(grid);
+        WorkspaceDataGridSelectionChrome.ApplyFieldTextForegroundForSelectedRows(grid);
     }
 
     /// <summary>
@@ -105,9 +105,9 @@ public partial class InventoryView : UserControl
     /// </summary>
     private static void FlattenInventoryQtyTextBox(TextBox tb)
     {
-        tb.BorderThickness = new Avalonia.Thickness(0);
-        tb.Background = Avalonia.Media.Brushes.Transparent;
-        tb.BorderBrush = Avalonia.Media.Brushes.Transparent;
+        tb.BorderThickness = new Thickness(0);
+        tb.Background = Brushes.Transparent;
+        tb.BorderBrush = Brushes.Transparent;
 
         // Forces the template to exist so its inner borders are reachable; without it a box not
         // yet templated would keep its focus border until a later pass.
@@ -116,9 +116,9 @@ public partial class InventoryView : UserControl
         // focus chrome.
         foreach (var border in tb.GetVisualDescendants().OfType<Border>())
         {
-            border.BorderThickness = new Avalonia.Thickness(0);
-            border.Background = Avalonia.Media.Brushes.Transparent;
-            border.BorderBrush = Avalonia.Media.Brushes.Transparent;
+            border.BorderThickness = new Thickness(0);
+            border.Background = Brushes.Transparent;
+            border.BorderBrush = Brushes.Transparent;
         }
     }
 
@@ -1003,7 +1003,7 @@ public partial class InventoryView : UserControl
         {
             VerticalAlignment   = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Margin              = new Avalonia.Thickness(8, 0, 0, 0)
+            Margin              = new Thickness(8, 0, 0, 0)
         };
         Grid.SetColumn(unitText, 1);
         unitText.Bind(TextBlock.TextProperty, new Binding("Unit"));
